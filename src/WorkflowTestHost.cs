@@ -121,8 +121,8 @@ public sealed class WorkflowTestHost : IAsyncDisposable
     /// <summary>Apply pending projection writes to the in-memory task store (background pump).</summary>
     public async Task DrainProjectionsAsync(CancellationToken cancellationToken = default)
     {
-        // Without a projection reader the engine produces no task writes, so there is nothing to
-        // apply.
+        // Without a projection reader the engine writes task records straight into the task store,
+        // so there is nothing to apply.
         if (_engine.ProjectionReader is null)
             return;
 
